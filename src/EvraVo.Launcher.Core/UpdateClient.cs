@@ -47,6 +47,28 @@ public sealed class UpdateClient : IDisposable
         ArgumentNullException.ThrowIfNull(manifestUri);
         ArgumentNullException.ThrowIfNull(configuration);
 
+        ReleaseManifest manifest = await GetJsonAsync<ReleaseManifest>(manifestUri, cancellationToken).ConfigureAwait(false);
+        manifest.Validate(configuration);
+        return manifest;
+    }
+
+    public async Task<LauncherMessagesDocument> GetLauncherMessagesAsync(Uri messagesUri, LauncherConfiguration configuration, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(messagesUri);
+        ArgumentNullException.ThrowIfNull(configuration);
+        if (!configuration.IsAllowedRemoteUri(messagesUri))
+        {
+            throw new LauncherException(LauncherLanguage.Text(
+                "Le lien des messages du launcher n'est pas sécurisé.",
+                "The launcher messages URL is insecure."));
+        }
+
+        return await GetJsonAsync<LauncherMessagesDocument>(messagesUri, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task<T> GetJsonAsync<T>(Uri manifestUri, CancellationToken cancellationToken)
+        where T : class
+    {
         using HttpRequestMessage request = new(HttpMethod.Get, manifestUri);
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
 
@@ -91,8 +113,8 @@ public sealed class UpdateClient : IDisposable
 
         try
         {
-            ReleaseManifest? manifest = await JsonSerializer
-                .DeserializeAsync<ReleaseManifest>(destination, jsonOptions, cancellationToken)
+            T? manifest = await JsonSerializer
+                .DeserializeAsync<T>(destination, jsonOptions, cancellationToken)
                 .ConfigureAwait(false);
             if (manifest is null)
             {
@@ -101,7 +123,6 @@ public sealed class UpdateClient : IDisposable
                     "The remote manifest is empty."));
             }
 
-            manifest.Validate(configuration);
             return manifest;
         }
         catch (JsonException exception)
