@@ -66,10 +66,10 @@ public sealed class UpdateClient : IDisposable
         return await GetJsonAsync<LauncherMessagesDocument>(messagesUri, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<T> GetJsonAsync<T>(Uri manifestUri, CancellationToken cancellationToken)
+    private async Task<T> GetJsonAsync<T>(Uri uri, CancellationToken cancellationToken)
         where T : class
     {
-        using HttpRequestMessage request = new(HttpMethod.Get, manifestUri);
+        using HttpRequestMessage request = new(HttpMethod.Get, uri);
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
 
         using HttpResponseMessage response = await httpClient.SendAsync(
