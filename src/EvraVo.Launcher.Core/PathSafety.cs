@@ -8,7 +8,6 @@ public static class PathSafety
     {
         if (string.IsNullOrWhiteSpace(path)
             || Path.IsPathRooted(path)
-            || path.IndexOfAny(Separators) == 0
             || path.Contains(':')
             || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0
             || path.Split(Separators).Any(segment => segment is "" or "." or ".."))
