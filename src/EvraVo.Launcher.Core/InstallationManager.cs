@@ -8,6 +8,7 @@ public sealed class InstallationManager
     private readonly InstallationPaths paths;
     private readonly ArchiveInstaller archiveInstaller;
     private readonly LauncherLogger logger;
+    private readonly JsonSerializerOptions jsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     public InstallationManager(
         LauncherConfiguration configuration,
@@ -58,7 +59,7 @@ public sealed class InstallationManager
 
         try
         {
-            return JsonSerializer.Deserialize<BuildInfo>(File.ReadAllText(buildInfoPath));
+            return JsonSerializer.Deserialize<BuildInfo>(File.ReadAllText(buildInfoPath), jsonOptions);
         }
         catch (JsonException exception)
         {

@@ -13,7 +13,9 @@ public sealed class InstallationTests
         await host.InstallLatestAsync(paths);
         Assert.Equal("1.0.0", host.Manager(paths).GetInstalledBuildInfo()?.Version);
 
-        host.PublishGame("1.1.0");
+        Dictionary<string, byte[]> files = UpdateHost.GameFiles("1.1.0");
+        files["build-info.json"] = Encoding.UTF8.GetBytes("""{ "Version": "1.1.0" }""");
+        host.PublishGame("1.1.0", files);
         await host.InstallLatestAsync(paths);
 
         Assert.Equal("1.1.0", host.Manager(paths).GetInstalledBuildInfo()?.Version);
