@@ -63,7 +63,9 @@ internal static class LauncherSelfUpdater
 
     public static void Confirm(LauncherUpdateStartupContext context)
     {
-        File.WriteAllText(GetConfirmationPath(context.UpdateDirectory, context.HelperProcessId), context.ConfirmationToken);
+        string confirmationPath = GetConfirmationPath(context.UpdateDirectory, context.HelperProcessId);
+        File.WriteAllText(confirmationPath + ".tmp", context.ConfirmationToken);
+        File.Move(confirmationPath + ".tmp", confirmationPath, overwrite: true);
     }
 
     // Runs in the helper: the prepared launcher, started by StartApplying from the update root.
