@@ -22,9 +22,10 @@ public partial class App : System.Windows.Application
         MainWindow.Show();
     }
 
-    public void ConfirmLauncherUpdate()
+    public bool ConfirmLauncherUpdate()
     {
-        if (startupContext.Failed)
+        bool failed = startupContext.Failed;
+        if (failed)
         {
             LauncherUiText text = new(LauncherLanguage.Text("fr", "en"));
             System.Windows.MessageBox.Show(
@@ -42,5 +43,6 @@ public partial class App : System.Windows.Application
         }
 
         startupContext = LauncherUpdateStartupContext.None;
+        return failed;
     }
 }

@@ -91,8 +91,8 @@ public partial class MainWindow : Window
             initialized = true;
             UpdateInstalledDisplay();
             logger.Info("Launcher initialisé.");
-            (System.Windows.Application.Current as App)?.ConfirmLauncherUpdate();
-            if (await CheckForLauncherUpdateAsync())
+            var launcherUpdateFailed = (System.Windows.Application.Current as App)?.ConfirmLauncherUpdate() == true;
+            if (!launcherUpdateFailed && await CheckForLauncherUpdateAsync())
             {
                 return;
             }
