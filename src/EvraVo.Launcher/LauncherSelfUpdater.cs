@@ -64,8 +64,9 @@ internal static class LauncherSelfUpdater
     public static void Confirm(LauncherUpdateStartupContext context)
     {
         string confirmationPath = GetConfirmationPath(context.UpdateDirectory, context.HelperProcessId);
-        File.WriteAllText(confirmationPath + ".tmp", context.ConfirmationToken);
-        File.Move(confirmationPath + ".tmp", confirmationPath, overwrite: true);
+        string temporaryPath = confirmationPath + ".tmp";
+        File.WriteAllText(temporaryPath, context.ConfirmationToken);
+        File.Move(temporaryPath, confirmationPath, overwrite: true);
     }
 
     // Runs in the helper: the prepared launcher, started by StartApplying from the update root.
