@@ -11,7 +11,7 @@ public partial class SetupWindow : Window
 {
     private readonly LauncherConfiguration configuration;
     private readonly string settingsPath;
-    private LauncherUiText text;
+    private LauncherUiText? text;
     private int step;
     private string language = string.Empty;
 
