@@ -95,7 +95,7 @@ internal sealed class LauncherUiText
     public string UpdateFailed => Text(
         "La mise à jour a échoué. La version précédente a été conservée.",
         "The update failed. The previous version was preserved.");
-    public string ErrorTitle => Text($"EvraVo — Erreur", $"EvraVo — Error");
+    public string ErrorTitle => Text("EvraVo — Erreur", "EvraVo — Error");
     public string AvailableRelease(string version)
         => Text($"Release disponible — {version}", $"Available release — {version}");
     public string DownloadingLauncherUpdate(string version)
