@@ -111,17 +111,17 @@ public sealed class UpdateClient : IDisposable
 
         try
         {
-            T? manifest = await JsonSerializer
+            T? document = await JsonSerializer
                 .DeserializeAsync<T>(destination, jsonOptions, cancellationToken)
                 .ConfigureAwait(false);
-            if (manifest is null)
+            if (document is null)
             {
                 throw new LauncherException(LauncherLanguage.Text(
                     "Le manifeste distant est vide.",
                     "The remote manifest is empty."));
             }
 
-            return manifest;
+            return document;
         }
         catch (JsonException exception)
         {
